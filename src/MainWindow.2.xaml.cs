@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         ml.SelectedMark = _vm.SelectedMark?.PageIndex == pageIndex ? _vm.SelectedMark : null;
         if (active && _isDrafting)
         {
-            ml.DraftKind = DraftIsArea ? MeasurementKind.Area : MeasurementKind.Length;
+            ml.DraftKind = DraftIsArea ? MeasurementKind.Area : MeasurementKind.Linear;
             ml.DraftPoints = _draftPoints;
             ml.CursorDoc = _drawCursor;
             ml.DraftClosable = DraftClosableNow();
@@ -127,8 +127,8 @@ public partial class MainWindow : Window
         }
         // Snap feedback also for the Mark tool and while dragging, even between draft points.
         bool feedback = active
-            && (_vm.CurrentTool is Tool.Area or Tool.Line or Tool.Mark || _isDrafting
-                || _dragMeas != null || _calState != CalibrationState.Idle);
+            && (_vm.CurrentTool is Tool.Area or Tool.Linear or Tool.Count || _isDrafting
+                || _dragMeas != null || _calState != CalibrationState.Off);
         ml.ActiveSnap = feedback ? _lastSnap : SnapResult.None;
         // Debug overlay too while dragging, so the 14 px search area can be compared with a
         // corner the cursor has naturally stopped at.

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         else
         {
             _vm.SetPendingPreset(p);
-            _vm.CurrentTool = p.Kind == PresetKind.Area ? Tool.Area : Tool.Line;
+            _vm.CurrentTool = p.Kind == PresetKind.Area ? Tool.Area : Tool.Linear;
             _vm.StatusText = $"Next {p.Kind} will use preset “{p.Name}”.";
         }
         UpdateToolStatus();

@@ -371,6 +371,7 @@ namespace Measura.Windows
                 ResetCanvasState();
                 _vm.SetImported(doc);
                 ScheduleThumbnails();
+                ReopenSavedSplit();
                 _vm.CurrentTool = Tool.Pan;     // never start by editing a stray measurement
                 _vm.StatusText = doc.PageCount > 1
                     ? $"Imported {doc.PageCount} pages (untitled). Calibrate, then measure."
@@ -395,6 +396,7 @@ namespace Measura.Windows
                 ResetCanvasState();
                 _vm.LoadProject(doc, manifest, path);
                 ScheduleThumbnails();
+                ReopenSavedSplit();
                 _vm.CurrentTool = Tool.Pan;
                 _vm.StatusText = "Opened " + _vm.ProjectName + ".";
             }
@@ -406,6 +408,12 @@ namespace Measura.Windows
             }
         }
         
+        // A split saved on (AppSettings.SplitOn) reopens once a document is open.
+        void ReopenSavedSplit()
+        {
+            if (_settings.Settings.SplitOn && !App.HeadlessMode) { SplitToggle.IsChecked = true; EnterSplit(); }
+        }
+
         void ResetCanvasState()
         {
             CancelDraft();
@@ -699,7 +707,7 @@ namespace Measura.Windows
 
         // ---- Snap resolution (raw → snap engine → optional raster debug → angle) ----
         
-        Point ApplySnap(Point raw, Point? angleAnchor, Measurement? exclude)
+        Point ApplySnap(Point raw, Point? angleAnchor = null, Measurement? exclude = null)
         {
             _lastSnapDebug = _debugSnap ? new SnapDebug() : null;
             _lastSnap = SnapResult.None;
