@@ -1,0 +1,77 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace Measura.Windows;
+
+/// Flattens a page for the PNG and PDF exports: the plan with its highlights,
+/// measurements, count marks and text notes, drawn by the overlays the canvas uses.
+/// UI thread only (the overlays are WPF elements).
+public static class ExportRenderer
+{
+    /// The page at its document size, <paramref name="dpi"/> pixels per 96 document
+    /// pixels. The bitmap's WPF size is the document size; frozen.
+    public static BitmapSource RenderPageComposite(PlanViewModel vm, int page, BitmapSource background, int dpi)
+    {
+        Size size = vm.Document!.PagePixelSize(page);
+        var rect = new Rect(size);
+        int pixelWidth = Math.Max(1, (int)Math.Round(size.Width * dpi / 96.0));
+        int pixelHeight = Math.Max(1, (int)Math.Round(size.Height * dpi / 96.0));
+        // DPI from the rounded pixel size so one DIP is exactly one document pixel.
+        var target = new RenderTargetBitmap(pixelWidth, pixelHeight,
+            96.0 * pixelWidth / size.Width, 96.0 * pixelHeight / size.Height, PixelFormats.Pbgra32);
+
+        var plan = new DrawingVisual();
+        RenderOptions.SetBitmapScalingMode(plan, BitmapScalingMode.HighQuality);
+        using (var dc = plan.RenderOpen())
+        {
+            dc.DrawRectangle(Brushes.White, null, rect);
+            dc.DrawImage(background, rect);
+        }
+        target.Render(plan);
+
+        // Scale 1: one screen pixel of stroke or label per document pixel, as at 100 % zoom.
+        // No draft, snap or selected mark: the export shows the takeoff, not the editing state.
+        var highlights = new HighlightOverlay
+        {
+            Scale = 1,
+            Items = vm.AllHighlights.Where(h => h.PageIndex == page).ToList(),
+        };
+        var measures = new MeasureOverlay
+        {
+            Scale = 1,
+            ShowNames = false,
+            Items = vm.AllMeasurements.Where(m => m.PageIndex == page).ToList(),
+            Marks = vm.AllMarks.Where(mk => mk.PageIndex == page).ToList(),
+            // A mark whose category is gone comes back null: the overlay skips it.
+            CategoryOf = id => vm.GetCategory(id)!,
+        };
+        var notes = new TextOverlay
+        {
+            Scale = 1,
+            Items = vm.AllTextNotes.Where(t => t.PageIndex == page).ToList(),
+        };
+        foreach (var layer in new FrameworkElement[] { highlights, measures, notes })
+        {
+            // Detached from any window: measuring and arranging at the page size runs OnRender.
+            layer.Width = size.Width;
+            layer.Height = size.Height;
+            layer.Measure(size);
+            layer.Arrange(rect);
+            target.Render(layer);
+        }
+
+        target.Freeze();
+        return target;
+    }
+
+    public static byte[] EncodePng(BitmapSource bitmap)
+    {
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream = new MemoryStream();
+        encoder.Save(stream);
+        return stream.ToArray();
+    }
+}
