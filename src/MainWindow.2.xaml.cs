@@ -259,6 +259,13 @@ public partial class MainWindow : Window
         TextEditBox.CaretIndex = TextEditBox.Text.Length;
     }
 
+    // Enter places the note ("type, then Enter"); Escape drops the edit.
+    private void OnTextEditKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) { CommitTextEdit(); e.Handled = true; }
+        else if (e.Key == Key.Escape) { CancelTextEdit(); e.Handled = true; }
+    }
+
     private void OnTextEditLostFocus(object sender, RoutedEventArgs e)
     {
         if (_editingNote != null) CommitTextEdit();
