@@ -10,14 +10,16 @@ namespace Measura.Windows;
 /// UI thread only (the overlays are WPF elements).
 public static class ExportRenderer
 {
-    /// The page at its document size, <paramref name="dpi"/> pixels per 96 document
-    /// pixels. The bitmap's WPF size is the document size; frozen.
+    /// The page at its document size: a PDF page at <paramref name="dpi"/> (its document pixels
+    /// are points), an image at its own pixels. The PNG's resolution is stamped so the
+    /// flattened PDF page comes out the size of the document page in points. Frozen.
     public static BitmapSource RenderPageComposite(PlanViewModel vm, int page, BitmapSource background, int dpi)
     {
         Size size = vm.Document!.PagePixelSize(page);
         var rect = new Rect(size);
-        int pixelWidth = Math.Max(1, (int)Math.Round(size.Width * dpi / 96.0));
-        int pixelHeight = Math.Max(1, (int)Math.Round(size.Height * dpi / 96.0));
+        double pixelsPerDoc = vm.Document.SourceExtension == ".pdf" ? dpi / 72.0 : 1.0;
+        int pixelWidth = Math.Max(1, (int)Math.Round(size.Width * pixelsPerDoc));
+        int pixelHeight = Math.Max(1, (int)Math.Round(size.Height * pixelsPerDoc));
         // DPI from the rounded pixel size so one DIP is exactly one document pixel.
         var target = new RenderTargetBitmap(pixelWidth, pixelHeight,
             96.0 * pixelWidth / size.Width, 96.0 * pixelHeight / size.Height, PixelFormats.Pbgra32);
@@ -32,7 +34,7 @@ public static class ExportRenderer
         target.Render(plan);
 
         // Scale 1: one screen pixel of stroke or label per document pixel, as at 100 % zoom.
-        // No draft, snap or selected mark: the export shows the takeoff, not the editing state.
+        // No draft, snap or selection: the export shows the takeoff, not the editing state.
         var highlights = new HighlightOverlay
         {
             Scale = 1,
@@ -52,6 +54,14 @@ public static class ExportRenderer
             Scale = 1,
             Items = vm.AllTextNotes.Where(t => t.PageIndex == page).ToList(),
         };
+        // The selection isn't part of the takeoff: its handles and frames stay off the export.
+        var selected = new Action<bool>[]
+        {
+            on => { if (vm.SelectedMeasurement is { } m) m.IsSelected = on; },
+            on => { if (vm.SelectedHighlight is { } h) h.IsSelected = on; },
+            on => { if (vm.SelectedTextNote is { } t) t.IsSelected = on; },
+        };
+        foreach (var set in selected) set(false);
         foreach (var layer in new FrameworkElement[] { highlights, measures, notes })
         {
             // Detached from any window: measuring and arranging at the page size runs OnRender.
@@ -61,9 +71,14 @@ public static class ExportRenderer
             layer.Arrange(rect);
             target.Render(layer);
         }
+        foreach (var set in selected) set(true);
 
-        target.Freeze();
-        return target;
+        var pixels = new byte[pixelWidth * pixelHeight * 4];
+        target.CopyPixels(pixels, pixelWidth * 4, 0);
+        double stamp = 72 * pixelsPerDoc;
+        var result = BitmapSource.Create(pixelWidth, pixelHeight, stamp, stamp, PixelFormats.Pbgra32, null, pixels, pixelWidth * 4);
+        result.Freeze();
+        return result;
     }
 
     public static byte[] EncodePng(BitmapSource bitmap)
