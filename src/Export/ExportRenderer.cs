@@ -62,16 +62,19 @@ public static class ExportRenderer
             on => { if (vm.SelectedTextNote is { } t) t.IsSelected = on; },
         };
         foreach (var set in selected) set(false);
-        foreach (var layer in new FrameworkElement[] { highlights, measures, notes })
+        try
         {
-            // Detached from any window: measuring and arranging at the page size runs OnRender.
-            layer.Width = size.Width;
-            layer.Height = size.Height;
-            layer.Measure(size);
-            layer.Arrange(rect);
-            target.Render(layer);
+            foreach (var layer in new FrameworkElement[] { highlights, measures, notes })
+            {
+                // Detached from any window: measuring and arranging at the page size runs OnRender.
+                layer.Width = size.Width;
+                layer.Height = size.Height;
+                layer.Measure(size);
+                layer.Arrange(rect);
+                target.Render(layer);
+            }
         }
-        foreach (var set in selected) set(true);
+        finally { foreach (var set in selected) set(true); }   // a failed export leaves the selection as it was
 
         var pixels = new byte[pixelWidth * pixelHeight * 4];
         target.CopyPixels(pixels, pixelWidth * 4, 0);

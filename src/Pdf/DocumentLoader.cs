@@ -50,7 +50,8 @@ public static class DocumentLoader
                 }
             }
         }
-        catch (DocnetException ex)
+        // Docnet throws ArgumentException for an empty file.
+        catch (Exception ex) when (ex is DocnetException or ArgumentException)
         {
             throw new InvalidDataException(
                 $"“{displayName}” could not be read as a PDF. It may be damaged or password-protected.", ex);

@@ -103,7 +103,8 @@ public sealed partial class PlanViewModel
         return AddCategory();
     }
 
-    public void SetActiveCategory(CountCategory cat) => SetActive(cat);
+    // The redraw refreshes the tool strip, which a click on a row doesn't when Count is already on.
+    public void SetActiveCategory(CountCategory cat) { SetActive(cat); RaiseVisualChanged(); }
 
     private void SetActive(CountCategory? cat)
     {

@@ -144,7 +144,7 @@ public sealed partial class PlanViewModel
     public string? ProjectPath { get; private set; }
     public bool HasProjectPath => ProjectPath != null;
     public string ProjectName => ProjectPath != null ? Path.GetFileName(ProjectPath) : "Untitled";
-    public string WindowTitle => "Measura — " + ProjectName + (IsDirty ? " •" : "");
+    public string WindowTitle => "Measura — " + ProjectName + (IsDirty ? "*" : "");
 
     public void SetSavedPath(string path)
     {

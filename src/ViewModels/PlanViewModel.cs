@@ -82,8 +82,13 @@ public sealed partial class PlanViewModel : INotifyPropertyChanged
         if (Document is not { } doc || page < 0 || page >= Thumbnails.Count || Thumbnails[page].Image != null) return;
         var src = CachedFullPage(page) ?? doc.RenderPage(page);
         double s = ThumbWidth / src.PixelWidth;
-        // Copied out so the card doesn't keep the full-size page alive.
-        var thumb = new WriteableBitmap(new TransformedBitmap(src, new ScaleTransform(s, s)));
+        var small = new WriteableBitmap(new TransformedBitmap(src, new ScaleTransform(s, s)));
+        var size = doc.PagePixelSize(page);
+        // Copied out so the card doesn't keep the full-size page alive, at the DPI that keeps its WPF
+        // size the page's doc size: it stands in for the page on the canvas and in EdgeMap.Build.
+        var thumb = BitmapSource.Create(small.PixelWidth, small.PixelHeight,
+            96 * small.PixelWidth / size.Width, 96 * small.PixelHeight / size.Height, small.Format, small.Palette,
+            small.BackBuffer, small.BackBufferStride * small.PixelHeight, small.BackBufferStride);
         thumb.Freeze();
         Thumbnails[page].Image = thumb;
     }
