@@ -45,7 +45,8 @@ public partial class App : Application
             {
                 switch (args[i])
                 {
-                    case "--demo": window.BuildDemoState(); break;
+                    // The multi-page demo ends on page 2: load its picture like the start did.
+                    case "--demo": window.BuildDemoState(); window.ForceSyncPageLoad(); break;
                     case "--split": window.DebugEnterSplit(int.Parse(args[++i], CultureInfo.InvariantCulture)); break;
                     case "--select-text": window.DebugSelectFirstTextNote(); break;
                     case "--doodle": window.DebugSelectHighlightDoodle(); break;

@@ -11,7 +11,7 @@ public partial class CalibrationDialog : Window
 {
     // 12' 6"  ·  12'6  ·  12 6  ·  12'  ·  6"  ·  12.5 (decimal feet)
     private static readonly Regex FeetInches = new(
-        @"^\s*(?:(?<ft>\d+(?:\.\d+)?)\s*(?:'|ft)?)?\s*(?:(?<in>\d+(?:\.\d+)?)\s*(?:""|in)?)?\s*$",
+        @"^\s*(?:(?<ft>[0-9]+(?:\.[0-9]+)?)\s*(?:'|ft)?)?\s*(?:(?<in>[0-9]+(?:\.[0-9]+)?)\s*(?:""|in)?)?\s*$",
         RegexOptions.IgnoreCase);
 
     /// The entered length in <see cref="Unit"/>; feet for "ftin".
@@ -48,7 +48,7 @@ public partial class CalibrationDialog : Window
             return;
         }
         double? length = unit == "ftin" ? ParseFeetInches(text) : ParseNumber(text);
-        if (length == null)
+        if (length == null || !double.IsFinite(length.Value))   // "NaN" and "Infinity" parse as numbers
         {
             Refuse($"“{text}” isn't a length Measura can read.");
             return;

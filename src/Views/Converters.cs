@@ -41,11 +41,9 @@ public sealed class PaletteConverter : IValueConverter
 /// A symbol's name (a menu item's Tag) → "glyph name".
 public sealed class SymbolLabelConverter : IValueConverter
 {
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        var symbol = Enum.Parse<CountSymbol>(value.ToString()!);
-        return $"{CountCategory.GlyphFor(symbol)}  {symbol}";
-    }
+    // The style's Header binding can read Tag before Tag is set: show nothing until it is.
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        Enum.TryParse<CountSymbol>(value as string, out var symbol) ? $"{CountCategory.GlyphFor(symbol)}  {symbol}" : "";
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
