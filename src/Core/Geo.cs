@@ -81,13 +81,16 @@ public static class Geo
         return best;
     }
 
-    private static double DistanceToSegment(Point p, Point a, Point b)
+    private static double DistanceToSegment(Point p, Point a, Point b) => (p - NearestOnSegment(p, a, b)).Length;
+
+    /// The point of segment ab closest to p (edge hits and vector edge snapping).
+    internal static Point NearestOnSegment(Point p, Point a, Point b)
     {
         Vector ab = b - a;
         double len2 = ab.LengthSquared;
-        if (len2 < 1e-18) return (p - a).Length;
+        if (len2 < 1e-18) return a;
         double t = Math.Clamp(Vector.Multiply(p - a, ab) / len2, 0, 1);
-        return (p - (a + t * ab)).Length;
+        return a + t * ab;
     }
 
     /// Douglas–Peucker: drops the vertices within tolerance of the simplified chain; keeps both ends.

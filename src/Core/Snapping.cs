@@ -69,20 +69,11 @@ public sealed class SnapEngine
             int edges = m.Kind == MeasurementKind.Area && pts.Count > 2 ? pts.Count : pts.Count - 1;
             for (int i = 0; i < edges; i++)
             {
-                var q = NearestOnSegment(raw, pts[i], pts[(i + 1) % pts.Count]);
+                var q = Geo.NearestOnSegment(raw, pts[i], pts[(i + 1) % pts.Count]);
                 double d = (q - raw).Length;
                 if (d <= best) (best, result) = (d, new SnapResult(true, q, SnapKind.VectorEdge));
             }
         }
         return result;
-    }
-
-    static Point NearestOnSegment(Point p, Point a, Point b)
-    {
-        Vector ab = b - a;
-        double len2 = ab.LengthSquared;
-        if (len2 == 0) return a;
-        double t = Math.Clamp(Vector.Multiply(p - a, ab) / len2, 0, 1);
-        return a + t * ab;
     }
 }

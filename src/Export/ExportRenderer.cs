@@ -55,13 +55,14 @@ public static class ExportRenderer
             Items = vm.AllTextNotes.Where(t => t.PageIndex == page).ToList(),
         };
         // The selection isn't part of the takeoff: its handles and frames stay off the export.
-        var selected = new Action<bool>[]
+        var (measurement, highlight, note) = (vm.SelectedMeasurement, vm.SelectedHighlight, vm.SelectedTextNote);
+        void ShowSelection(bool on)
         {
-            on => { if (vm.SelectedMeasurement is { } m) m.IsSelected = on; },
-            on => { if (vm.SelectedHighlight is { } h) h.IsSelected = on; },
-            on => { if (vm.SelectedTextNote is { } t) t.IsSelected = on; },
-        };
-        foreach (var set in selected) set(false);
+            if (measurement != null) measurement.IsSelected = on;
+            if (highlight != null) highlight.IsSelected = on;
+            if (note != null) note.IsSelected = on;
+        }
+        ShowSelection(false);
         try
         {
             foreach (var layer in new FrameworkElement[] { highlights, measures, notes })
@@ -74,7 +75,7 @@ public static class ExportRenderer
                 target.Render(layer);
             }
         }
-        finally { foreach (var set in selected) set(true); }   // a failed export leaves the selection as it was
+        finally { ShowSelection(true); }   // a failed export leaves the selection as it was
 
         var pixels = new byte[pixelWidth * pixelHeight * 4];
         target.CopyPixels(pixels, pixelWidth * 4, 0);

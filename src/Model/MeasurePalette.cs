@@ -53,9 +53,10 @@ public static class MeasurePalette
     }
 
     /// EffectiveColor of every model type: the exact colour when set, else the palette entry.
-    internal static Color Effective(int index, uint? argb) => argb is { } v
-        ? Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v)
-        : ColorAt(index);
+    internal static Color Effective(int index, uint? argb) => argb is { } v ? Unpack(v) : ColorAt(index);
+
+    // A stored 0xAARRGGBB as a colour.
+    internal static Color Unpack(uint v) => Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
 
     // Opaque, like the colours MainWindow packs.
     internal static uint Pack(Color c) => 0xFF000000u | (uint)c.R << 16 | (uint)c.G << 8 | c.B;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Media;
 
 namespace Measura.Windows.ViewModels;
 
@@ -51,7 +50,7 @@ public sealed partial class PlanViewModel
         _highlights.AddRange(manifest.Highlights.Select(d => new Highlight
         {
             Id = d.Id, PageIndex = d.PageIndex, Width = d.Width, Opacity = d.Opacity, Points = Points(d.Points),
-            Color = Color.FromArgb((byte)(d.ColorArgb >> 24), (byte)(d.ColorArgb >> 16), (byte)(d.ColorArgb >> 8), (byte)d.ColorArgb),
+            Color = MeasurePalette.Unpack(d.ColorArgb),
         }));
         _notes.AddRange(manifest.TextNotes.Select(d => new TextNote
         {
