@@ -618,4 +618,21 @@ public partial class MainWindow : Window
         _settings.Settings.SidebarCollapsed = _sidebarCollapsed;
         _settings.Save();
     }
+
+    // The resizer on the sidebar's edge: content and border keep one width, within the
+    // 150–800 px that RestoreSidebar accepts; collapsed to the rail, a drag changes nothing.
+    private void OnSidebarResizeDragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    {
+        if (_sidebarCollapsed) return;
+        double w = Math.Clamp(SidebarContent.Width + e.HorizontalChange, 150, 800);
+        SidebarContent.Width = w;
+        Sidebar.Width = w;
+    }
+
+    private void OnSidebarResizeDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
+    {
+        if (_sidebarCollapsed) return;
+        _settings.Settings.SidebarWidth = SidebarContent.Width;
+        _settings.Save();
+    }
 }
