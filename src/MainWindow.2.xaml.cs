@@ -601,7 +601,7 @@ public partial class MainWindow : Window
     private void RestoreSidebar()
     {
         double w = _settings.Settings.SidebarWidth;
-        if (double.IsNaN(w) || w < 150 || w > 800) w = 300;
+        if (double.IsNaN(w) || w < SidebarMinWidth || w > SidebarMaxWidth) w = 300;
         SidebarContent.Width = w;
 
         _sidebarCollapsed = _settings.Settings.SidebarCollapsed;
@@ -620,11 +620,11 @@ public partial class MainWindow : Window
     }
 
     // The resizer on the sidebar's edge: content and border keep one width, within the
-    // 150–800 px that RestoreSidebar accepts; collapsed to the rail, a drag changes nothing.
+    // range that RestoreSidebar accepts; collapsed to the rail, a drag changes nothing.
     private void OnSidebarResizeDragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
     {
         if (_sidebarCollapsed) return;
-        double w = Math.Clamp(SidebarContent.Width + e.HorizontalChange, 150, 800);
+        double w = Math.Clamp(SidebarContent.Width + e.HorizontalChange, SidebarMinWidth, SidebarMaxWidth);
         SidebarContent.Width = w;
         Sidebar.Width = w;
     }

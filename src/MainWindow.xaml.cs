@@ -89,6 +89,7 @@ namespace Measura.Windows
 
         // ---------------- sidebar / page display ----------------
         private const double SidebarRailWidth = 28;
+        private const double SidebarMinWidth = 150, SidebarMaxWidth = 800;
         private bool _sidebarCollapsed;
         private int _displayToken;
         private bool _fullPageReady;
