@@ -36,6 +36,7 @@ public sealed class PresetService
     {
         (string name, int idx)[] seed =
             [("Demo", 0), ("New", 3), ("Existing", 5), ("Reviewed", 2)];
+        if (OfKind(PresetKind.Highlight).Any()) return;
         foreach (var (name, idx) in seed)
             Presets.Add(new Preset { Kind = PresetKind.Highlight, Name = name, ColorIndex = idx, Width = 24 });
         Save();
@@ -84,6 +85,10 @@ public sealed class PresetService
             // R-P5 one-shot repair: pre-width highlights default to the band size.
             if (MigrateHighlightWidths(Presets)) Save();
         }
-        catch { }
+        catch
+        {
+            // Keep the unreadable file aside: the next save would overwrite the user's presets.
+            try { File.Copy(_path, _path + ".bak", true); } catch { }
+        }
     }
 }
