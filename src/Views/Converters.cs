@@ -30,6 +30,8 @@ public sealed class PaletteConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
+        // The style's Header binding can read Tag before Tag is set: show nothing until it is.
+        if (value == null) return DependencyProperty.UnsetValue;
         int i = int.Parse(value.ToString()!, CultureInfo.InvariantCulture);
         return parameter as string == "Brush" ? MeasurePalette.BrushAt(i) : MeasurePalette.NameAt(i);
     }
