@@ -523,6 +523,11 @@ namespace Measura.Windows
             RightPane.LoadingOverlay.Visibility = RightPane.PageImage is null
                 ? Visibility.Visible : Visibility.Collapsed;
             var bmp = await RenderGatedAsync(doc, page);
+            if (bmp is null && token == RightPane.DisplayToken)
+            {
+                RightPane.LoadingOverlay.Visibility = Visibility.Collapsed;
+                _vm.StatusText = $"Page {page + 1} could not be rendered.";
+            }
             if (bmp is null || token != RightPane.DisplayToken) return;
             _vm.CacheFullPage(page, bmp);
             ApplyRightPage(page, token, bmp, fit);
