@@ -548,14 +548,14 @@ namespace Measura.Windows
             }
 
             BitmapSource? bmp = await RenderPageAsync(doc, index, token);
-            if (bmp == null && token == _displayToken)
-            {
-                _fullPageReady = true;          // the render failed: nothing more is coming, so no spinner
-                HideSpinner();
-                _vm.StatusText = $"Page {index + 1} could not be rendered.";
-            }
             if (bmp == null || token != _displayToken)
             {
+                if (token == _displayToken)
+                {
+                    _fullPageReady = true;      // the render failed: nothing more is coming, so no spinner
+                    HideSpinner();
+                    _vm.StatusText = $"Page {index + 1} could not be rendered.";
+                }
                 return;
             }
             _vm.CacheFullPage(index, bmp);

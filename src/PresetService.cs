@@ -34,9 +34,9 @@ public sealed class PresetService
     // The fixed highlight categories seed as presets.
     public void EnsureHighlightDefaults()
     {
+        if (OfKind(PresetKind.Highlight).Any()) return;
         (string name, int idx)[] seed =
             [("Demo", 0), ("New", 3), ("Existing", 5), ("Reviewed", 2)];
-        if (OfKind(PresetKind.Highlight).Any()) return;
         foreach (var (name, idx) in seed)
             Presets.Add(new Preset { Kind = PresetKind.Highlight, Name = name, ColorIndex = idx, Width = 24 });
         Save();
