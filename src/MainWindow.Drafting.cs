@@ -4,6 +4,7 @@ using System.Windows;
 
 namespace Measura.Windows;
 
+// The tool status strip, the Calibrate tool and drafting a measurement
 public partial class MainWindow
 {
     // ---------------- Toolbar-status controls ----------------

@@ -15,6 +15,7 @@ using Measura.Pdf;
 
 namespace Measura.Windows;
 
+// Preset menus, plus the snap-debug and demo hooks
 public partial class MainWindow : Window
 {
     // ---------- Preset menus ----------

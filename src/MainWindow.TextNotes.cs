@@ -11,6 +11,7 @@ using Measura.Core;
 
 namespace Measura.Windows;
 
+// Construction, each pane's overlays, text notes (place, edit, move, rotate, resize, style) and the sidebar
 public partial class MainWindow : Window
 {
     private string _editOldText = "";

@@ -15,6 +15,7 @@ using Measura.Windows.Services;
 
 namespace Measura.Windows
 {
+    // Keyboard shortcuts, measurement and category row commands, the highlighter and tool dropdowns
     public partial class MainWindow : Window
     {
         #region Keyboard

@@ -7,6 +7,7 @@ using WpfPoint = System.Windows.Point;
 
 namespace Measura.Windows;
 
+// Types private to the window: calibration state and text-note snapshots for undo
 public partial class MainWindow : Window
 {
     private enum CalibrationState { Off, AwaitingFirst, AwaitingSecond }
