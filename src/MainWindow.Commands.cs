@@ -155,8 +155,8 @@ namespace Measura.Windows
         /// <param name="e">Standard routed event data.</param>
         private void OnSetColor(object sender, RoutedEventArgs e)
         {
-            if (sender is MenuItem mi && mi.DataContext is Measurement m && int.TryParse(mi.Tag?.ToString(), out int argb))
-                _vm.RecolorMeasurement(m, argb);
+            if (sender is MenuItem mi && mi.DataContext is Measurement m && int.TryParse(mi.Tag?.ToString(), out int paletteIndex))
+                _vm.RecolorMeasurement(m, paletteIndex);
         }
 
         /// <summary>Opens the color wheel to recolor a measurement with any color, not just the editable presets.</summary>
@@ -304,8 +304,8 @@ namespace Measura.Windows
         /// <param name="e">Standard routed event data.</param>
         private void OnSetCategoryColor(object sender, RoutedEventArgs e)
         {
-            if (sender is MenuItem mi && mi.DataContext is CountCategory c && int.TryParse(mi.Tag?.ToString(), out int argb))
-                _vm.RecolorCategory(c, argb);
+            if (sender is MenuItem mi && mi.DataContext is CountCategory c && int.TryParse(mi.Tag?.ToString(), out int paletteIndex))
+                _vm.RecolorCategory(c, paletteIndex);
         }
 
         /// <summary>Opens the color wheel to recolor a category with any color, not just the editable presets.</summary>

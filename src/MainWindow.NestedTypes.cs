@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Visual style of a text note.</summary>
-    private readonly record struct TextStyleSnap(
+    private readonly record struct TextStyleSnapshot(
         int ColorIndex, uint? ColorArgb, double FontSize, bool Bold,
         bool HasBackground, uint BackgroundArgb, double BackgroundOpacity);
 }

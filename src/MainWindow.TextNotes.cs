@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     private bool DefaultTextBackground => _settings.Settings.TextBackground;
 
     /// <summary>Device pixels per DIP; 1 when it can't be read.</summary>
-    private double Pld()
+    private double PixelsPerDip()
     {
         try { double p = VisualTreeHelper.GetDpi(this).PixelsPerDip; return p > 0 ? p : 1; }
         catch { return 1; }
@@ -325,9 +325,9 @@ public partial class MainWindow : Window
 
     private TextNote? TextNoteAt(Point doc)
     {
-        double ld = Pld();
+        double pixelsPerDip = PixelsPerDip();
         for (int i = _vm.CurrentPageTextNotes.Count - 1; i >= 0; i--)   // topmost first
-            if (TextOverlay.Contains(_vm.CurrentPageTextNotes[i], doc, ld))
+            if (TextOverlay.Contains(_vm.CurrentPageTextNotes[i], doc, pixelsPerDip))
                 return _vm.CurrentPageTextNotes[i];
         return null;
     }
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
     private bool TryBeginTextDrag(Point doc)
     {
         if (_vm.SelectedTextNote is not { } note) return false;
-        if (!TextOverlay.Contains(note, doc, Pld())) return false;
+        if (!TextOverlay.Contains(note, doc, PixelsPerDip())) return false;
         _textDragNote = note;
         _textDragOldAnchor = note.Anchor;
         _textDragGrab = note.Anchor - doc;   // keeps the grab point under the cursor
@@ -365,12 +365,12 @@ public partial class MainWindow : Window
     private bool TryBeginTextRotate(Point doc)
     {
         if (_vm.SelectedTextNote is not { } note) return false;
-        var handle = TextOverlay.RotateHandlePoint(note, Pld(), CurrentScale);
+        var handle = TextOverlay.RotateHandlePoint(note, PixelsPerDip(), CurrentScale);
         if ((doc - handle).Length > 11 / CurrentScale) return false;
         _textRotateNote = note;
         _textGeomBefore = TextGeom.Of(note);
         _rotateStart = note.Rotation;
-        _rotateGrabAngle = AngleDeg(TextOverlay.Center(note, Pld()), doc);
+        _rotateGrabAngle = AngleDeg(TextOverlay.Center(note, PixelsPerDip()), doc);
         Viewport.CaptureMouse();
         return true;
     }
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
     {
         if (_textRotateNote == null) return false;
         var note = _textRotateNote;
-        double delta = AngleDeg(TextOverlay.Center(note, Pld()), doc) - _rotateGrabAngle;
+        double delta = AngleDeg(TextOverlay.Center(note, PixelsPerDip()), doc) - _rotateGrabAngle;
         double angle = _rotateStart + delta;
         if (IsAngleSnap)
         {
@@ -402,13 +402,13 @@ public partial class MainWindow : Window
     private bool TryBeginTextResize(Point doc)
     {
         if (_vm.SelectedTextNote is not { } note) return false;
-        double ld = Pld();
-        var handle = TextOverlay.ResizeHandlePoint(note, ld);
+        double pixelsPerDip = PixelsPerDip();
+        var handle = TextOverlay.ResizeHandlePoint(note, pixelsPerDip);
         if ((doc - handle).Length > 11 / CurrentScale) return false;
         _textResizeNote = note;
         _textGeomBefore = TextGeom.Of(note);
         _resizeStartFont = note.FontSize;
-        _resizeCenter = TextOverlay.Center(note, ld);
+        _resizeCenter = TextOverlay.Center(note, pixelsPerDip);
         // Distance from the centre measured in the note's OWN (unrotated) frame, else rotated
         // text would resize along two axes at once.
         var local = TextOverlay.RotateAbout(doc, _resizeCenter, -note.Rotation);
@@ -555,10 +555,10 @@ public partial class MainWindow : Window
 
     private static uint Pack(Color c) => 0xFF000000u | (uint)c.R << 16 | (uint)c.G << 8 | c.B;
 
-    private static TextStyleSnap Snap(TextNote t) =>
-        new TextStyleSnap(t.ColorIndex, t.ColorArgb, t.FontSize, t.Bold, t.HasBackground, t.BackgroundArgb, t.BackgroundOpacity);
+    private static TextStyleSnapshot SnapshotStyle(TextNote t) =>
+        new TextStyleSnapshot(t.ColorIndex, t.ColorArgb, t.FontSize, t.Bold, t.HasBackground, t.BackgroundArgb, t.BackgroundOpacity);
 
-    private static void Restore(TextNote t, TextStyleSnap s)
+    private static void Restore(TextNote t, TextStyleSnapshot s)
     {
         t.ColorArgb = s.ColorArgb;
         t.ColorIndex = s.ColorIndex;
@@ -571,9 +571,9 @@ public partial class MainWindow : Window
 
     private void StyleEdit(TextNote t, string label, Action apply)
     {
-        var before = Snap(t);
+        var before = SnapshotStyle(t);
         apply();
-        var after = Snap(t);
+        var after = SnapshotStyle(t);
         if (before.Equals(after)) return;
         _vm.RecordTextEdit(t, label, () => Restore(t, after), () => Restore(t, before));
     }

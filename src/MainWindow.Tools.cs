@@ -363,8 +363,8 @@ public partial class MainWindow
     {
         if (_dragMeas == null) return;
         // Snap the vertex relative to its neighbour (the last polygon corner wraps).
-        var snappedD = ApplySnap(doc, DragNeighbor(), _dragMeas);
-        _dragMeas.Points[_dragVertexIndex] = snappedD;
+        var snapped = ApplySnap(doc, DragNeighbor(), _dragMeas);
+        _dragMeas.Points[_dragVertexIndex] = snapped;
         _dragMeas.Refresh(_vm.CurrentEffectiveCalibration, _vm.LinearAsFeetInches);
         RefreshOverlay();
     }

@@ -105,6 +105,7 @@ namespace Measura.Windows
         private string? _lastHighlightPresetName;
 
         // ---------------- packaged exports ----------------
+        private const int ExportDpi = 150;   // PDF pages are rendered at this resolution for PNG / PDF export
 
         private void OnExportCsv(object sender, RoutedEventArgs e)
         {
@@ -145,7 +146,7 @@ namespace Measura.Windows
             {
                 progress.Report("Rendering page…");
                 var bg = await RasterizePageAsync(page);
-                var snap = ExportRenderer.RenderPageComposite(_vm, page, bg, SpinnerDelayMs);
+                var snap = ExportRenderer.RenderPageComposite(_vm, page, bg, ExportDpi);
                 var png = ExportRenderer.EncodePng(snap);
                 await Task.Run(() => File.WriteAllBytes(path, png));
                 _vm.StatusText = $"Exported PNG → {Path.GetFileName(path)}.";
@@ -165,7 +166,7 @@ namespace Measura.Windows
                 {
                     progress.Report($"Rendering page {p + 1} of {_vm.PageCount}…");
                     var bg = await RasterizePageAsync(p);
-                    var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, SpinnerDelayMs);
+                    var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, ExportDpi);
                     var png = ExportRenderer.EncodePng(snap);
                     var file = Path.Combine(folder, $"{baseName}-page-{p + 1:00}.png");
                     await Task.Run(() => File.WriteAllBytes(file, png));
@@ -187,7 +188,7 @@ namespace Measura.Windows
                 {
                     progress.Report($"Rendering page {p + 1} of {_vm.PageCount}…");
                     var bg = await RasterizePageAsync(p);
-                    var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, SpinnerDelayMs);
+                    var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, ExportDpi);
                     pngs.Add(ExportRenderer.EncodePng(snap));
                 }
                 progress.Report("Assembling PDF…");
@@ -299,7 +300,7 @@ namespace Measura.Windows
             for (int p = 0; p < _vm.PageCount; p++)
             {
                 var bg = _vm.Document!.RenderPage(p);
-                var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, SpinnerDelayMs);
+                var snap = ExportRenderer.RenderPageComposite(_vm, p, bg, ExportDpi);
                 var png = ExportRenderer.EncodePng(snap);
                 pngs.Add(png);
                 File.WriteAllBytes(Path.Combine(outDir, $"{SourceBaseName()}-page-{p + 1:00}.png"), png);

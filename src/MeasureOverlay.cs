@@ -377,13 +377,13 @@ public sealed class MeasureOverlay : FrameworkElement
     private void DrawLabel(DrawingContext dc, Point atDoc, string text, Color color, double s)
     {
         double fontSize = Math.Max(LabelFontPx / s, 0.01);
-        double dpi = 1.0;
-        try { dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
+        double pixelsPerDip = 1.0;
+        try { pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
 
         var ft = new FormattedText(
             text, System.Globalization.CultureInfo.CurrentCulture,
             FlowDirection.LeftToRight, _typeface, fontSize,
-            Brushes.White, dpi)
+            Brushes.White, pixelsPerDip)
         { TextAlignment = TextAlignment.Left };
 
         double padX = 6 / s, padY = 3 / s;
@@ -405,12 +405,12 @@ public sealed class MeasureOverlay : FrameworkElement
                                 double s, double angleDeg = 0)
     {
         double fontSize = Math.Max(SmallLabelFontPx / s, 0.01);
-        double dpi = 1.0;
-        try { dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
+        double pixelsPerDip = 1.0;
+        try { pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
         var ft = new FormattedText(
             text, System.Globalization.CultureInfo.CurrentCulture,
             FlowDirection.LeftToRight, _typeface, fontSize,
-            new SolidColorBrush(color), dpi)
+            new SolidColorBrush(color), pixelsPerDip)
         { TextAlignment = TextAlignment.Left };
         double padX = 3 / s, padY = 1 / s;
         double w = ft.Width + padX * 2, h = ft.Height + padY * 2;
