@@ -348,7 +348,7 @@ namespace Measura.Windows
         
         void OpenOrImport(string path)
         {
-            bool isProject = string.Equals(System.IO.Path.GetExtension(path), ".measura",
+            bool isProject = string.Equals(System.IO.Path.GetExtension(path), ProjectIO.Extension,
                                            StringComparison.OrdinalIgnoreCase);
             if (isProject)
             {
@@ -444,7 +444,7 @@ namespace Measura.Windows
             {
                 Title = "Save project",
                 Filter = "Measura project (*.measura)|*.measura",
-                DefaultExt = ".measura",
+                DefaultExt = ProjectIO.Extension,
                 AddExtension = true,
                 FileName = _vm.HasProjectPath ? _vm.ProjectName : "Untitled.measura",
             };

@@ -474,7 +474,7 @@ namespace Measura.Windows
             if (sel != null) _vm.RecolorHighlight(sel, c);
             else
             {
-                _settings.Settings.HighlightColorArgb = 0xFF000000u | (uint)c.R << 16 | (uint)c.G << 8 | c.B;
+                _settings.Settings.HighlightColorArgb = Pack(c);
                 _settings.Save();
                 _vm.StatusText = "Highlighter color set.";
             }
@@ -516,7 +516,7 @@ namespace Measura.Windows
             if (dlg.ShowDialog() == true)
             {
                 var picked = dlg.SelectedColor;
-                _settings.Settings.LastCustomColorArgb = 0xFF000000u | (uint)picked.R << 16 | (uint)picked.G << 8 | picked.B;
+                _settings.Settings.LastCustomColorArgb = Pack(picked);
                 _settings.Save();
                 ApplyHighlightColor(picked);
             }

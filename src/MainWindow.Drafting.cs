@@ -460,14 +460,14 @@ public partial class MainWindow
     private void UpdateCalibrationForScale()
     {
         double scale = CurrentScale;
-        double stroke = 2 / scale;
+        double stroke = BaseStrokePx / scale;
         if (_calLine != null) _calLine.StrokeThickness = stroke;
         if (_rubberLine != null)
         {
             _rubberLine.StrokeThickness = stroke;
             _rubberLine.StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 3 };
         }
-        double markerSize = 9 / scale;
+        double markerSize = MarkerScreenPx / scale;
         PlaceMarker(_p1Marker, _p1Doc, markerSize);
         PlaceMarker(_p2Marker, _p2Doc, markerSize);
     }

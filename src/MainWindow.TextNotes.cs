@@ -366,7 +366,7 @@ public partial class MainWindow : Window
     {
         if (_vm.SelectedTextNote is not { } note) return false;
         var handle = TextOverlay.RotateHandlePoint(note, PixelsPerDip(), CurrentScale);
-        if ((doc - handle).Length > 11 / CurrentScale) return false;
+        if ((doc - handle).Length > TextHandleHitPx / CurrentScale) return false;
         _textRotateNote = note;
         _textGeomBefore = TextGeom.Of(note);
         _rotateStart = note.Rotation;
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         if (_vm.SelectedTextNote is not { } note) return false;
         double pixelsPerDip = PixelsPerDip();
         var handle = TextOverlay.ResizeHandlePoint(note, pixelsPerDip);
-        if ((doc - handle).Length > 11 / CurrentScale) return false;
+        if ((doc - handle).Length > TextHandleHitPx / CurrentScale) return false;
         _textResizeNote = note;
         _textGeomBefore = TextGeom.Of(note);
         _resizeStartFont = note.FontSize;

@@ -169,7 +169,7 @@ public partial class MainWindow
         // Freehand paint: add points as the mouse moves far enough.
         if (_painting)
         {
-            if ((screen - _mouseDownScreen).Length > 4) _paintDragged = true;
+            if ((screen - _mouseDownScreen).Length > HighlightClickPx) _paintDragged = true;
             if ((screen - _lastPaintScreen).Length > 2)
             {
                 _highlightPoints.Add(doc);
@@ -343,7 +343,7 @@ public partial class MainWindow
     {
         var m = _vm.SelectedMeasurement;
         if (m == null) return false;
-        double tol = 11.0 / CurrentScale;                      // a few screen px
+        double tol = VertexGrabPx / CurrentScale;                      // a few screen px
 
         for (int i = 0; i < m.Points.Count; i++)
         {
@@ -403,7 +403,7 @@ public partial class MainWindow
     {
         var m = _vm.SelectedMeasurement;
         if (m == null) return false;
-        double tol = 9.0 / CurrentScale;
+        double tol = GhostGrabPx / CurrentScale;
         int n = m.Points.Count;
         int edgeCount = m.Kind == MeasurementKind.Area && n >= 3 ? n : n - 1;
         for (int e = 0; e < edgeCount; e++)
@@ -442,7 +442,7 @@ public partial class MainWindow
     /// <summary>Index of the measurement vertex under a doc point, or -1.</summary>
     private int VertexIndexAt(Measurement m, Point doc)
     {
-        double tol = 11.0 / CurrentScale;
+        double tol = VertexGrabPx / CurrentScale;
         for (int i = 0; i < m.Points.Count; i++)
             if ((m.Points[i] - doc).Length <= tol) return i;
         return -1;
@@ -452,7 +452,7 @@ public partial class MainWindow
     /// — the insertion index (after vertex i) and the closest position on it.</summary>
     private bool TryHitEdge(Measurement m, Point doc, out int insertAt, out Point pos)
     {
-        double tol = 6.0 / CurrentScale;                  // a few screen px
+        double tol = EdgeHitPx / CurrentScale;                  // a few screen px
         insertAt = -1;
         pos = default;
         double best = double.MaxValue;
@@ -551,7 +551,7 @@ public partial class MainWindow
             return;
         }
 
-        double tol = 6.0 / CurrentScale;
+        double tol = EdgeHitPx / CurrentScale;
         Measurement? hit = null;
         for (int i = _vm.CurrentPageMeasurements.Count - 1; i >= 0; i--)
         {
