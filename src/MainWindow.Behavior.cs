@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using WpfButton = System.Windows.Controls.Button;
 
 namespace Measura.Windows
 {
@@ -799,7 +798,7 @@ namespace Measura.Windows
         void OnThumbStripDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
             _settings.Settings.ThumbStripHeight = double.IsNaN(ThumbScroller.Height) ? 0 : ThumbScroller.Height;
-                _settings.Save();
+            _settings.Save();
             BringCurrentThumbnailIntoView();
         }
 

@@ -35,7 +35,7 @@ namespace Measura.Windows
                 {
                     _spaceDown = true;
                     if (!_isPanning)
-                        Viewport!.Cursor = Cursors.SizeAll;
+                        Viewport.Cursor = Cursors.SizeAll;
                 }
 
                 e.Handled = true;
@@ -270,7 +270,7 @@ namespace Measura.Windows
         /// <returns>True if that element or one of its parents is a button or a text box; false if you hit a plain part of the row.</returns>
         private static bool IsWithinInteractiveControl(DependencyObject start)
         {
-            for (var d = start as DependencyObject; d is not null; d = VisualTreeHelper.GetParent(d))
+            for (var d = start; d is not null; d = VisualTreeHelper.GetParent(d))
                 if (d is ButtonBase || d is TextBox) 
                     return true;
             return false;
@@ -438,9 +438,8 @@ namespace Measura.Windows
                 menu.Items.Add(new MenuItem { Header = "(no color presets — add via Manage…)", IsEnabled = false });
             foreach (var p in presets)
             {
-                var captured = p;
                 var mi = PresetMenuItem(p);
-                mi.Click += (_, _) => ApplyHighlightPreset(captured);
+                mi.Click += (_, _) => ApplyHighlightPreset(p);
                 menu.Items.Add(mi);
             }
             var custom = new MenuItem { Header = "Custom color…" };
@@ -452,9 +451,8 @@ namespace Measura.Windows
             string activeWidthName = HighlightWidths.NameFor(_vm.SelectedHighlight?.Width ?? _settings.Settings.HighlightWidth);
             foreach (var (label, width) in HighlightWidths.Sizes)
             {
-                double captured = width;
                 var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = label == activeWidthName };
-                item.Click += (_, _) => ApplyHighlightWidth(captured);
+                item.Click += (_, _) => ApplyHighlightWidth(width);
                 menu.Items.Add(item);
             }
 
@@ -470,7 +468,7 @@ namespace Measura.Windows
         private void ApplyHighlightColor(Color c)
         {
             _lastHighlightPresetName = null;
-            Highlight sel = _vm.SelectedHighlight;
+            var sel = _vm.SelectedHighlight;
             if (sel != null) _vm.RecolorHighlight(sel, c);
             else
             {
@@ -497,7 +495,7 @@ namespace Measura.Windows
         private void ApplyHighlightWidth(double width)
         {
             _lastHighlightPresetName = null;
-            Highlight sel = _vm.SelectedHighlight;
+            var sel = _vm.SelectedHighlight;
             if (sel != null) _vm.ResizeHighlight(sel, width);
             else
             {

@@ -171,9 +171,9 @@ public partial class MainWindow
             }
             case Tool.Linear:
             {
-                var cur = (SelectedOfKind(MeasurementKind.Linear)?.LineStyle
+                var cur = SelectedOfKind(MeasurementKind.Linear)?.LineStyle
                            ?? _vm.PendingPreset(MeasurementKind.Linear)?.LineStyle
-                           ?? LineStyle.Solid);
+                           ?? LineStyle.Solid;
                 foreach (LineStyle ls in System.Enum.GetValues(typeof(LineStyle)))
                 {
                     var item = new System.Windows.Controls.MenuItem { Header = ls.ToString(), IsCheckable = true, IsChecked = cur == ls };
@@ -472,7 +472,7 @@ public partial class MainWindow
         PlaceMarker(_p2Marker, _p2Doc, markerSize);
     }
 
-    private static void PlaceMarker(System.Windows.Shapes.Ellipse marker, System.Windows.Point? doc, double sizeDoc)
+    private static void PlaceMarker(System.Windows.Shapes.Ellipse? marker, System.Windows.Point? doc, double sizeDoc)
     {
         if (marker == null || !doc.HasValue) return;
         marker.Width = sizeDoc;
@@ -575,8 +575,7 @@ public partial class MainWindow
         _vm.AddMeasurement(m);
         _vm.SelectedMeasurement = m;
 
-        var cal = ActiveCal!;
-        m.Refresh(cal, _vm.LinearAsFeetInches);          // scale is known now
+        m.Refresh(ActiveCal!, _vm.LinearAsFeetInches);   // scale is known now
         _vm.StatusText = $"Added {m.Label}: {m.ValueText}.";
         RefreshOverlay();
     }

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Measura.Core;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfPoint = System.Windows.Point;
 
 namespace Measura.Windows;
 

@@ -33,9 +33,8 @@ public partial class MainWindow : Window
             menu.Items.Add(new MenuItem { Header = "(none yet)", IsEnabled = false });
         foreach (var preset in presets)
         {
-            var captured = preset;
             var item = PresetMenuItem(preset);
-            item.Click += (_, _) => ApplyPreset(captured);
+            item.Click += (_, _) => ApplyPreset(preset);
             menu.Items.Add(item);
         }
 
@@ -52,12 +51,11 @@ public partial class MainWindow : Window
 
     private static MenuItem PresetMenuItem(Preset p)
     {
-        var item = new MenuItem
+        return new MenuItem
         {
             Header = p,
             HeaderTemplate = (DataTemplate)Application.Current.FindResource("PresetMenuRow"),
         };
-        return item;
     }
 
     private bool CanSavePreset(PresetKind kind) => kind switch

@@ -478,9 +478,8 @@ public partial class MainWindow : Window
         string currentSize = TextSizes.NameFor(sel?.FontSize ?? DefaultTextSize);
         foreach (var (name, size) in TextSizes.Sizes)
         {
-            double sz = size;
             var s = new MenuItem { Header = name, IsCheckable = true, IsChecked = name == currentSize };
-            s.Click += (_, _) => ApplyTextSize(sz);
+            s.Click += (_, _) => ApplyTextSize(size);
             menu.Items.Add(s);
         }
 

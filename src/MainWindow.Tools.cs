@@ -204,7 +204,7 @@ public partial class MainWindow
 
         if (_isDrafting)
         {
-            _drawCursor = ApplySnap(doc, _draftPoints.Count > 0 ? _draftPoints[^1] : (Point?)null);
+            _drawCursor = ApplySnap(doc, _draftPoints.Count > 0 ? _draftPoints[^1] : null);
             RefreshOverlay();
             UpdateDraftStatus();
             return;
@@ -306,7 +306,7 @@ public partial class MainWindow
         }
         else
         {
-            _drawCursor = ApplySnap(_cursorDoc, _draftPoints.Count > 0 ? _draftPoints[^1] : (Point?)null);
+            _drawCursor = ApplySnap(_cursorDoc, _draftPoints.Count > 0 ? _draftPoints[^1] : null);
             UpdateDraftStatus();
         }
         RefreshOverlay();
@@ -594,8 +594,7 @@ public partial class MainWindow
     private static List<Point> AsClosedLoop(List<Point> pts)
     {
         if (pts.Count < 2) return pts;
-        var loop = new List<Point>(pts) { pts[0] };
-        return loop;
+        return new List<Point>(pts) { pts[0] };
     }
 
     private void OnToolChanged(Tool tool)

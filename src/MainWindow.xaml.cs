@@ -79,7 +79,7 @@ namespace Measura.Windows
         private const double VertexGrabPx = 11;
         private int _edgeMapToken;
         private bool _debugSnap;
-        private SnapDebug _lastSnapDebug;
+        private SnapDebug? _lastSnapDebug;
         private Point _drawCursor;
         private const double SnapScreenPx = 14;
         private const double BaseStrokePx = 2;
@@ -432,7 +432,7 @@ namespace Measura.Windows
             RenderAllThumbnailsNow();
 
             int rp = Math.Clamp(_settings.Settings.RightPage, 0, Math.Max(0, _vm.PageCount - 1));
-            LoadRightPageAsync(rp, fit: true);
+            _ = LoadRightPageAsync(rp, fit: true);
             UpdateRightPageText();
             UpdateActivePaneVisual();
             _settings.Settings.SplitOn = true;
@@ -486,7 +486,7 @@ namespace Measura.Windows
         private void GoRightToPage(int page)
         {
             page = Math.Clamp(page, 0, Math.Max(0, _vm.PageCount - 1));
-            LoadRightPageAsync(page, fit: true);
+            _ = LoadRightPageAsync(page, fit: true);
             UpdateRightPageText();
             _settings.Settings.RightPage = page;
             _settings.Save();
@@ -543,7 +543,7 @@ namespace Measura.Windows
             SizePaneLayers(RightPane);
             if (ReferenceEquals(ActivePane, RightPane)) RebuildEdgeMapFrom(bmp);
             RefreshOverlay();
-            if (fit) Dispatcher.BeginInvoke(new Action(() => FitPane(RightPane)),
+            if (fit) Dispatcher.BeginInvoke(() => FitPane(RightPane),
                 DispatcherPriority.Loaded);
         }
 

@@ -38,7 +38,7 @@ public sealed class MeasureOverlay : FrameworkElement
 
     // Counts
     public IEnumerable<CountMark>? Marks { get; set; }
-    public Func<Guid, CountCategory>? CategoryOf { get; set; }
+    public Func<Guid, CountCategory?>? CategoryOf { get; set; }
     public CountMark? SelectedMark { get; set; }
 
     public double Scale { get; set; } = 1.0;

@@ -47,7 +47,7 @@ public static class ExportRenderer
             Items = vm.AllMeasurements.Where(m => m.PageIndex == page).ToList(),
             Marks = vm.AllMarks.Where(mk => mk.PageIndex == page).ToList(),
             // A mark whose category is gone comes back null: the overlay skips it.
-            CategoryOf = id => vm.GetCategory(id)!,
+            CategoryOf = id => vm.GetCategory(id),
         };
         var notes = new TextOverlay
         {
