@@ -150,8 +150,8 @@ namespace Measura.Windows
             }
         }
 
-        /// <summary>Applies a preset's fill color to a measurement, from the row's Recolor submenu item.</summary>
-        /// <param name="sender">The preset's submenu item (its palette color is stored in Tag).</param>
+        /// <summary>Applies a palette color to a measurement, from the row's Recolor submenu item.</summary>
+        /// <param name="sender">The palette color's submenu item (its palette index is stored in Tag).</param>
         /// <param name="e">Standard routed event data.</param>
         private void OnSetColor(object sender, RoutedEventArgs e)
         {
@@ -159,7 +159,7 @@ namespace Measura.Windows
                 _vm.RecolorMeasurement(m, paletteIndex);
         }
 
-        /// <summary>Opens the color wheel to recolor a measurement with any color, not just the editable presets.</summary>
+        /// <summary>Opens the color wheel to recolor a measurement with any color, not just the palette colors.</summary>
         /// <param name="sender">The "Custom color…" submenu item.</param>
         /// <param name="e">Standard routed event data.</param>
         private void OnSetCustomColor(object sender, RoutedEventArgs e)
@@ -168,7 +168,7 @@ namespace Measura.Windows
                 if (PickCustomColor(m.EffectiveColor) is Color picked) _vm.RecolorMeasurementCustom(m, picked);
         }
 
-        /// <summary>Switches a measurement's stroke between solid and dashed (lines/arcs only).</summary>
+        /// <summary>Switches a measurement's stroke between solid and dashed (linear measurements only).</summary>
         /// <param name="sender">The "Dashed line" submenu item.</param>
         /// <param name="e">Standard routed event data.</param>
         private void OnToggleDashed(object sender, RoutedEventArgs e)
@@ -299,8 +299,8 @@ namespace Measura.Windows
             }
         }
 
-        /// <summary>Applies a preset's color to a category, from its Recolor submenu item.</summary>
-        /// <param name="sender">The preset's submenu item (its palette color is stored in Tag).</param>
+        /// <summary>Applies a palette color to a category, from its Recolor submenu item.</summary>
+        /// <param name="sender">The palette color's submenu item (its palette index is stored in Tag).</param>
         /// <param name="e">Standard routed event data.</param>
         private void OnSetCategoryColor(object sender, RoutedEventArgs e)
         {
@@ -308,7 +308,7 @@ namespace Measura.Windows
                 _vm.RecolorCategory(c, paletteIndex);
         }
 
-        /// <summary>Opens the color wheel to recolor a category with any color, not just the editable presets.</summary>
+        /// <summary>Opens the color wheel to recolor a category with any color, not just the palette colors.</summary>
         /// <param name="sender">The "Custom color…" submenu item.</param>
         /// <param name="e">Standard routed event data.</param>
         private void OnSetCategoryCustomColor(object sender, RoutedEventArgs e)

@@ -357,9 +357,9 @@ public partial class MainWindow
         _vm.StatusText = "Page reset to the document default scale.";
     }
 
-    // ---------------- The casting (Calibrate) tool ----------------
+    // ---------------- The Calibrate tool ----------------
 
-    /// <summary>First click casts the node and shows a line at the cursor; second click
+    /// <summary>First click sets the first point and shows a line to the cursor; second click
     /// locks the span, asks for the real value, and applies it to this page.</summary>
     private void HandleCalibrateClick(System.Windows.Point doc)
     {
@@ -373,7 +373,7 @@ public partial class MainWindow
             _rubberLine.X1 = _rubberLine.X2 = doc.X;
             _rubberLine.Y1 = _rubberLine.Y2 = doc.Y;
             _rubberLine.Visibility = Visibility.Visible;
-            _calLine.Visibility = Visibility.Collapsed;   // live casting reads through the rubber-band line
+            _calLine.Visibility = Visibility.Collapsed;   // while picking the second point the rubber-band line shows the span
             _p2Marker.Visibility = Visibility.Collapsed;
             _p1Marker.Visibility = Visibility.Visible;
             UpdateCalibrationForScale();

@@ -43,8 +43,8 @@ public sealed class PresetService
     }
 
     // Presets saved before width existed load as 0; a highlight with no width
-    // would draw as an Acrobat *line* instead of the fat translucent band
-    // (R-P5). Default such highlights to the 24 px highlighter band. Returns
+    // would draw as an Acrobat *line* instead of the fat translucent band.
+    // Default such highlights to the 24 px highlighter band. Returns
     // whether anything changed so the caller persists once.
     public static bool MigrateHighlightWidths(IList<Preset> presets)
     {
@@ -82,7 +82,7 @@ public sealed class PresetService
             var list = JsonSerializer.Deserialize<List<Preset>>(File.ReadAllText(_path), JsonOptions);
             if (list == null) return;
             foreach (var p in list) Presets.Add(p);
-            // R-P5 one-shot repair: pre-width highlights default to the band size.
+            // One-shot repair: pre-width highlights default to the band size.
             if (MigrateHighlightWidths(Presets)) Save();
         }
         catch

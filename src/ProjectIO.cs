@@ -4,9 +4,9 @@ using System.Text.Json;
 
 namespace Measura.Windows;
 
-// Save/open `.measura` project files (R-F17): a versioned zip container holding
+// Save/open `.measura` project files: a versioned zip container holding
 // a manifest (pages, annotations, per-page calibration) plus the embedded,
-// unchanged source document — no third-party dependency (§3.3).
+// unchanged source document — no third-party dependency.
 public static class ProjectIO
 {
     public const string Extension = ".measura";
